@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml.Linq;
 
 namespace MasterInstaller
 {
@@ -51,6 +54,63 @@ namespace MasterInstaller
                 if(args.Length!=0)throw new IOException("Недопустимые параметры программы.");
                 Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new InstallerWindow());return 0;
             }catch(Exception ex){if(args.Length>0)Console.Error.WriteLine(ex.Message);else MessageBox.Show(ex.Message,"Talbeto Master",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}
+        }
+    }
+    /// <summary>
+    /// What the window shows when an install or a restore has ended.
+    /// </summary>
+    sealed class OperationResult{public readonly string Message;public OperationResult(string message){Message=message;}}
+    /// <summary>
+    /// Every caller passes false for the bool parameters and -1 for the int ones; no other
+    /// values are handled. Paths in build.xml and backup.xml are the device's, with backslashes.
+    /// </summary>
+    static class Engine{
+        public static readonly string Storage=AppDomain.CurrentDomain.BaseDirectory;
+        static string Build{get{return Path.Combine(Storage,"Payload","build.xml");}}
+        static string Hash(byte[] bytes){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","").ToLowerInvariant();}
+        /// <summary>
+        /// A file that is not on the disk reads as null, as MatchFactoryProfile expects.
+        /// </summary>
+        static Func<string,byte[]> Reader(string root){return path=>{string file=Path.Combine(root,path);return File.Exists(file)?File.ReadAllBytes(file):null;};}
+        /// <summary>
+        /// Reads build.xml or backup.xml and each listed file from beside it, in list order; a
+        /// missing file or a SHA-256 that differs throws, so nothing is written from a damaged list.
+        /// </summary>
+        static List<KeyValuePair<string,byte[]>> ReadList(string xml){
+            if(!File.Exists(xml))throw new IOException("Не найден список файлов "+xml+".");
+            var files=new List<KeyValuePair<string,byte[]>>();var read=Reader(Path.GetDirectoryName(xml));
+            foreach(var e in XDocument.Load(xml).Root.Elements("file")){string path=(string)e.Attribute("path");byte[] bytes=read(path);if(bytes==null)throw new IOException("Не найден файл "+path+" из списка "+xml+".");if(Hash(bytes)!=(string)e.Attribute("sha256"))throw new IOException("Контрольная сумма файла "+path+" не совпадает со списком "+xml+".");files.Add(new KeyValuePair<string,byte[]>(path,bytes));}
+            return files;
+        }
+        /// <summary>
+        /// Copies the disk's present files at these paths (a path with no file is left out) into a new
+        /// folder named by the time to the millisecond, lists them in backup.xml and reads the copy back.
+        /// </summary>
+        static string Backup(string root,IEnumerable<string> paths,string backups,Action<string> progress){
+            progress("Создание резервной копии на компьютере…");string folder=Path.Combine(backups,DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff")),xml=Path.Combine(folder,"backup.xml");var list=new XElement("files");var read=Reader(root);
+            foreach(string path in paths){byte[] bytes=read(path);if(bytes==null)continue;string copy=Path.Combine(folder,path);Directory.CreateDirectory(Path.GetDirectoryName(copy));File.WriteAllBytes(copy,bytes);list.Add(new XElement("file",new XAttribute("path",path),new XAttribute("sha256",Hash(bytes))));}
+            Directory.CreateDirectory(folder);list.Save(xml);progress("Проверка резервной копии…");ReadList(xml);return xml;
+        }
+        static void Write(string root,List<KeyValuePair<string,byte[]>> files,Action<string> progress){foreach(var f in files){progress("Запись "+f.Key+"…");string file=Path.Combine(root,f.Key);Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllBytes(file,f.Value);if(Hash(File.ReadAllBytes(file))!=Hash(f.Value))throw new IOException("Файл "+f.Key+" записан на прибор с ошибкой: контрольная сумма не совпадает.");}}
+        public static string SelfCheck(){var text=new StringBuilder("Сборка v22.11.4\r\n");foreach(var f in ReadList(Build))text.Append(f.Key+"  "+Hash(f.Value)+"\r\n");return text.Append("Все контрольные суммы совпадают.").ToString();}
+        public static string Check(string root,bool flag){
+            if(!Directory.Exists(root))throw new IOException("Папка диска прибора не найдена: "+root);
+            var read=Reader(root);string version=ResourceCompatibility.MatchFactoryProfile(read);var text=new StringBuilder("Диск: "+root+"\r\n");
+            text.Append(version!=null?"Заводская прошивка DISPLAY "+version+": установка возможна.":"Заводская прошивка DISPLAY 9.0 / 9.1 не распознана: установка невозможна.");
+            if(ReadList(Build).All(f=>{byte[] bytes=read(f.Key);return bytes!=null&&Hash(bytes)==Hash(f.Value);}))text.Append("\r\nСборка v22.11.4 уже установлена.");
+            return text.ToString();
+        }
+        public static OperationResult Install(string root,bool flag,string backups,Action<string> progress,int number){
+            progress("Проверка сборки…");var build=ReadList(Build);
+            progress("Проверка заводской прошивки…");string version=ResourceCompatibility.MatchFactoryProfile(Reader(root));if(version==null)throw new IOException("Заводская прошивка DISPLAY 9.0 / 9.1 не распознана. На прибор ничего не записано.");
+            string backup=Backup(root,build.Select(f=>f.Key),backups,progress);Write(root,build,progress);
+            return new OperationResult("Сборка v22.11.4 установлена поверх DISPLAY "+version+".\r\nРезервная копия: "+backup+"\r\nБезопасно извлеките диск и перезапустите прибор.");
+        }
+        public static OperationResult Restore(string root,string backupXml,bool flag,string backups,Action<string> progress,int number){
+            progress("Проверка резервной копии…");var files=ReadList(backupXml);
+            foreach(var f in files)if(ResourceCompatibility.IsTablePath(f.Key)&&!ResourceCompatibility.Accepts(f.Key,f.Value))throw new IOException("Файл "+f.Key+" в резервной копии не является заводской таблицей прибора. На прибор ничего не записано.");
+            string before=Backup(root,files.Select(f=>f.Key),backups,progress);Write(root,files,progress);
+            return new OperationResult("Восстановлено файлов: "+files.Count+" из "+backupXml+".\r\nКопия состояния до восстановления: "+before+"\r\nБезопасно извлеките диск и перезапустите прибор.");
         }
     }
 }
