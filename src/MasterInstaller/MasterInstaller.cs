@@ -97,7 +97,7 @@ namespace MasterInstaller
             if(!Directory.Exists(root))throw new IOException("Папка диска прибора не найдена: "+root);
             var read=Reader(root);string version=ResourceCompatibility.MatchFactoryProfile(read);var text=new StringBuilder("Диск: "+root+"\r\n");
             text.Append(version!=null?"Заводская прошивка DISPLAY "+version+": установка возможна.":"Заводская прошивка DISPLAY 9.0 / 9.1 не распознана: установка невозможна.");
-            if(ReadList(Build).All(f=>{byte[] bytes=read(f.Key);return bytes!=null&&Hash(bytes)==Hash(f.Value);}))text.Append("\r\nСборка v22.11.4 уже установлена.");
+            if(ReadList(Build).All(f=>{byte[] bytes=read(f.Key);return bytes!=null&&bytes.SequenceEqual(f.Value);}))text.Append("\r\nСборка v22.11.4 уже установлена.");
             return text.ToString();
         }
         public static OperationResult Install(string root,bool flag,string backups,Action<string> progress,int number){
