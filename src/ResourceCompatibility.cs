@@ -96,12 +96,12 @@ public static class ResourceCompatibility {
             // All tables must match the same profile, and the first version whose tables and
             // markers all match wins.
             for(int profile=0;profile<Versions.Length;profile++) if(signatures.SequenceEqual(Digests[profile])) {
-                bool global=true;
+                bool markersMatch=true;
                 for(int language=0;language<Languages.Length;language++) {
                     byte[] marker=read(@"Language\"+Languages[language]+"_V"+Versions[profile]+".VER");
-                    if(marker==null || marker.Length!=2 || Hash(marker)!=MarkerDigests[profile][language]){global=false;break;}
+                    if(marker==null || marker.Length!=2 || Hash(marker)!=MarkerDigests[profile][language]){markersMatch=false;break;}
                 }
-                if(global) return Versions[profile];
+                if(markersMatch) return Versions[profile];
             }
         } catch(IOException) { return null; }
         return null;
