@@ -28,7 +28,7 @@ public static class ResourceCompatibility {
     };
     // Accepts the known resource framing and validates the logical string
     // content rather than the original file's random-looking padding ciphertext.
-    static string Hash(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
+    internal static string Hash(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
     static IOException Invalid() { return new IOException("Не распознана полная структура строкового ресурса Master."); }
     static byte[] Decode(byte[] data, int at, int count) {
         // Requiring at >= 32 keeps decoded ranges clear of header bytes 20..31, which supply the

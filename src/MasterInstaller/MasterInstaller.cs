@@ -67,7 +67,6 @@ namespace MasterInstaller
     static class Engine{
         public static readonly string Storage=AppDomain.CurrentDomain.BaseDirectory;
         static string Build{get{return Path.Combine(Storage,"Payload","build.xml");}}
-        static string Hash(byte[] bytes){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","").ToLowerInvariant();}
         /// <summary>
         /// A file that is not on the disk reads as null, as MatchFactoryProfile expects.
         /// </summary>
@@ -79,7 +78,7 @@ namespace MasterInstaller
         static List<KeyValuePair<string,byte[]>> ReadList(string xml){
             if(!File.Exists(xml))throw new IOException("Не найден список файлов "+xml+".");
             var files=new List<KeyValuePair<string,byte[]>>();var read=Reader(Path.GetDirectoryName(xml));
-            foreach(var e in XDocument.Load(xml).Root.Elements("file")){string path=(string)e.Attribute("path");byte[] bytes=read(path);if(bytes==null)throw new IOException("Не найден файл "+path+" из списка "+xml+".");if(Hash(bytes)!=(string)e.Attribute("sha256"))throw new IOException("Контрольная сумма файла "+path+" не совпадает со списком "+xml+".");files.Add(new KeyValuePair<string,byte[]>(path,bytes));}
+            foreach(var e in XDocument.Load(xml).Root.Elements("file")){string path=(string)e.Attribute("path");byte[] bytes=read(path);if(bytes==null)throw new IOException("Не найден файл "+path+" из списка "+xml+".");if(ResourceCompatibility.Hash(bytes)!=(string)e.Attribute("sha256"))throw new IOException("Контрольная сумма файла "+path+" не совпадает со списком "+xml+".");files.Add(new KeyValuePair<string,byte[]>(path,bytes));}
             return files;
         }
         /// <summary>
@@ -88,11 +87,11 @@ namespace MasterInstaller
         /// </summary>
         static string Backup(string root,IEnumerable<string> paths,string backups,Action<string> progress){
             progress("Создание резервной копии на компьютере…");string folder=Path.Combine(backups,DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff")),xml=Path.Combine(folder,"backup.xml");var list=new XElement("files");var read=Reader(root);
-            foreach(string path in paths){byte[] bytes=read(path);if(bytes==null)continue;string copy=Path.Combine(folder,path);Directory.CreateDirectory(Path.GetDirectoryName(copy));File.WriteAllBytes(copy,bytes);list.Add(new XElement("file",new XAttribute("path",path),new XAttribute("sha256",Hash(bytes))));}
+            foreach(string path in paths){byte[] bytes=read(path);if(bytes==null)continue;string copy=Path.Combine(folder,path);Directory.CreateDirectory(Path.GetDirectoryName(copy));File.WriteAllBytes(copy,bytes);list.Add(new XElement("file",new XAttribute("path",path),new XAttribute("sha256",ResourceCompatibility.Hash(bytes))));}
             Directory.CreateDirectory(folder);list.Save(xml);progress("Проверка резервной копии…");ReadList(xml);return xml;
         }
-        static void Write(string root,List<KeyValuePair<string,byte[]>> files,Action<string> progress){foreach(var f in files){progress("Запись "+f.Key+"…");string file=Path.Combine(root,f.Key);Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllBytes(file,f.Value);if(Hash(File.ReadAllBytes(file))!=Hash(f.Value))throw new IOException("Файл "+f.Key+" записан на прибор с ошибкой: контрольная сумма не совпадает.");}}
-        public static string SelfCheck(){var text=new StringBuilder("Сборка v22.11.4\r\n");foreach(var f in ReadList(Build))text.Append(f.Key+"  "+Hash(f.Value)+"\r\n");return text.Append("Все контрольные суммы совпадают.").ToString();}
+        static void Write(string root,List<KeyValuePair<string,byte[]>> files,Action<string> progress){foreach(var f in files){progress("Запись "+f.Key+"…");string file=Path.Combine(root,f.Key);Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllBytes(file,f.Value);if(ResourceCompatibility.Hash(File.ReadAllBytes(file))!=ResourceCompatibility.Hash(f.Value))throw new IOException("Файл "+f.Key+" записан на прибор с ошибкой: контрольная сумма не совпадает.");}}
+        public static string SelfCheck(){var text=new StringBuilder("Сборка v22.11.4\r\n");foreach(var f in ReadList(Build))text.Append(f.Key+"  "+ResourceCompatibility.Hash(f.Value)+"\r\n");return text.Append("Все контрольные суммы совпадают.").ToString();}
         public static string Check(string root,bool flag){
             if(!Directory.Exists(root))throw new IOException("Папка диска прибора не найдена: "+root);
             var read=Reader(root);string version=ResourceCompatibility.MatchFactoryProfile(read);var text=new StringBuilder("Диск: "+root+"\r\n");
